@@ -55,9 +55,8 @@ public sealed class ChildProcess : IDisposable
 
     public void Dispose()
     {
-        using var started = Process.GetProcessById(_process.Id);
-        started.Kill();
-        started.WaitForExit();
+        _process.Kill();
+        _process.WaitForExit();
         _process.Dispose();
     }
 }
