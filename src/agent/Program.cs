@@ -171,7 +171,7 @@ public class Program
         try
         {
             var dirInfo = new DirectoryInfo(folder);
-            var allFiles = dirInfo.GetFiles("*.*", SearchOption.AllDirectories);
+            var allFiles = dirInfo.GetFiles("*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 });
 
             foreach (var file in allFiles)
             {

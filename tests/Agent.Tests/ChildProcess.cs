@@ -6,6 +6,7 @@ using System.Text;
 namespace Dalralia.Agent.Tests;
 
 // A built program of the project (a .dll beside the tests), started as its users start it, with its output kept.
+// Under root it is started by setpriv without root's right to pass file permissions, so it meets them as a user does.
 public sealed class ChildProcess : IDisposable
 {
     private readonly Process _process;
@@ -13,12 +14,17 @@ public sealed class ChildProcess : IDisposable
 
     public ChildProcess(string dll, params string[] args)
     {
-        var info = new ProcessStartInfo("dotnet")
+        var info = new ProcessStartInfo(Environment.IsPrivilegedProcess ? "setpriv" : "dotnet")
         {
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
             UseShellExecute = false
         };
+        if (Environment.IsPrivilegedProcess)
+        {
+            info.ArgumentList.Add("--bounding-set=-dac_override,-dac_read_search");
+            info.ArgumentList.Add("dotnet");
+        }
         info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
         foreach (var arg in args) info.ArgumentList.Add(arg);
         _process = Process.Start(info)!;

@@ -12,6 +12,7 @@ public class StartTests
             File.WriteAllText(Path.Combine(folder, "a.mp4"), "a");
             File.WriteAllText(Path.Combine(folder, "sub", "b.MKV"), "b");
             File.WriteAllText(Path.Combine(folder, "notes.txt"), "c");
+            Directory.CreateDirectory(Path.Combine(folder, "locked"), UnixFileMode.None);
             int port = ChildProcess.FreePort();
 
             using var agent = new ChildProcess("Agent.dll");
