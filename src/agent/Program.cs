@@ -270,6 +270,7 @@ public class Program
                     catch (Exception ex)
                     {
                         Console.WriteLine($"Error serving chunk {req.RequestId}: {ex.Message}");
+                        await SendChunkResponseAsync(ws, req.RequestId, success: false, Array.Empty<byte>());
                     }
                 });
             }

@@ -21,6 +21,8 @@ public sealed class TunnelFixture : IDisposable
         File.WriteAllBytes(Path.Combine(Folder, "a.mp4"), Video);
         File.WriteAllText(Path.Combine(Folder, "sub", "b.MKV"), "small");
         File.WriteAllText(Path.Combine(Folder, "notes.txt"), "not a video");
+        File.WriteAllText(Path.Combine(Folder, "locked.mov"), "unreadable");
+        File.SetUnixFileMode(Path.Combine(Folder, "locked.mov"), UnixFileMode.None);
         Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{_port}") };
         _server = StartServer();
         _agent = new ChildProcess("Agent.dll", "--server", Http.BaseAddress.ToString(), "--token", "T", "--folder", Folder, "--name", "Test Vault");
@@ -72,7 +74,7 @@ public class TunnelTests(TunnelFixture tunnel) : IClassFixture<TunnelFixture>
         Assert.NotEmpty(agent.GetProperty("agentId").GetString()!);
         var files = agent.GetProperty("files").EnumerateArray()
             .Select(f => $"{f.GetProperty("Id")} {f.GetProperty("RelativePath")} {f.GetProperty("SizeBytes")} {f.GetProperty("Extension")}");
-        string[] videos = [$"{Id("a.mp4")} a.mp4 {tunnel.Video.Length} .mp4", $"{Id("sub/b.MKV")} sub/b.MKV 5 .mkv"];
+        string[] videos = [$"{Id("a.mp4")} a.mp4 {tunnel.Video.Length} .mp4", $"{Id("sub/b.MKV")} sub/b.MKV 5 .mkv", $"{Id("locked.mov")} locked.mov 10 .mov"];
         Assert.Equal(videos.Order(), files.Order());
     }
 
@@ -102,6 +104,7 @@ public class TunnelTests(TunnelFixture tunnel) : IClassFixture<TunnelFixture>
         Assert.Empty(await atEnd.Content.ReadAsByteArrayAsync());
         Assert.Equal(HttpStatusCode.NotFound, (await Read(Id("missing.mp4"), 0, 10)).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await Read(Id("a.mp4"), -1, 10)).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await Read(Id("locked.mov"), 0, 10)).StatusCode);
 
         var offsets = Enumerable.Range(0, 8).Select(i => i * 15_000).ToArray();
         var chunks = await Task.WhenAll(offsets.Select(offset => Bytes(offset, 20_000)));
