@@ -14,7 +14,7 @@ public sealed class ChildProcess : IDisposable
 
     public ChildProcess(string dll, params string[] args)
     {
-        var info = new ProcessStartInfo(Environment.IsPrivilegedProcess ? "setpriv" : "dotnet")
+        var info = new ProcessStartInfo("dotnet")
         {
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
@@ -22,6 +22,7 @@ public sealed class ChildProcess : IDisposable
         };
         if (Environment.IsPrivilegedProcess)
         {
+            info.FileName = "setpriv";
             info.ArgumentList.Add("--bounding-set=-dac_override,-dac_read_search");
             info.ArgumentList.Add("dotnet");
         }
