@@ -260,7 +260,7 @@ public class Program
                         }
 
                         fs.Seek(req.Offset, SeekOrigin.Begin);
-                        int toRead = (int)Math.Min((long)req.Length, fs.Length - req.Offset);
+                        int toRead = (int)Math.Min(req.Length, fs.Length - req.Offset);
                         byte[] chunk = new byte[toRead];
                         int read = await fs.ReadAsync(chunk, 0, toRead);
                         if (read < toRead) Array.Resize(ref chunk, read);
