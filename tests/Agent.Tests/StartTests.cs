@@ -6,13 +6,14 @@ public class StartTests
     public async Task AsksForWhatIsLeftOut_ScansTheFolder_AndConnectsToTheGivenServer()
     {
         string folder = Directory.CreateTempSubdirectory().FullName;
+        string locked = Path.Combine(folder, "locked");
         try
         {
+            Directory.CreateDirectory(locked, UnixFileMode.None);
             Directory.CreateDirectory(Path.Combine(folder, "sub"));
             File.WriteAllText(Path.Combine(folder, "a.mp4"), "a");
             File.WriteAllText(Path.Combine(folder, "sub", "b.MKV"), "b");
             File.WriteAllText(Path.Combine(folder, "notes.txt"), "c");
-            Directory.CreateDirectory(Path.Combine(folder, "locked"), UnixFileMode.None);
             int port = ChildProcess.FreePort();
 
             using var agent = new ChildProcess("Agent.dll");
@@ -30,6 +31,7 @@ public class StartTests
         }
         finally
         {
+            File.SetUnixFileMode(locked, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             Directory.Delete(folder, true);
         }
     }
